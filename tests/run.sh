@@ -29,26 +29,29 @@ finish() {
   kill "$pid" 2>/dev/null; wait "$pid" 2>/dev/null
 }
 held() { ls "$certs/$1"/*.cer 2>/dev/null | wc -l; }
-check() { if [ "$2" = "$3" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1: got '$2', want '$3'"; fi; }
+# check NAME WANT: WANT is how many copies Trust and TrustedPublisher hold, such as "1 0".
+check() {
+  local got="$(held Trust) $(held TrustedPublisher)"
+  if [ "$got" = "$2" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1: got '$got', want '$2'"; fi
+}
 install() { start; press '^Instalar certificado' Return && press '^Certificado ' Return; finish; }
 
 fresh; install
-check "install accepted" "$(held Trust) $(held TrustedPublisher)" "1 1"
+check "install accepted" "1 1"
 
 fresh; start; press '^Instalar certificado' Tab Return; finish
-check "install cancelled" "$(held Trust) $(held TrustedPublisher)" "0 0"
+check "install cancelled" "0 0"
 
 fresh; install; start; press '^Certificado ' Return; finish
-check "removal declined" "$(held Trust) $(held TrustedPublisher)" "1 1"
+check "removal declined" "1 1"
 
 fresh; install; start; press '^Certificado ' shift+Tab Return && press '^Certificado ' Return; finish
-check "removal accepted" "$(held Trust) $(held TrustedPublisher)" "0 0"
+check "removal accepted" "0 0"
 
-fresh; mkdir -p "$certs"; touch "$certs/TrustedPublisher"
-start; press '^Instalar certificado' Return && press '^Certificado ' Return; finish
-check "TrustedPublisher not writable" "$(held Trust) $(held TrustedPublisher)" "1 0"
+fresh; mkdir -p "$certs"; touch "$certs/TrustedPublisher"; install
+check "TrustedPublisher not writable" "1 0"
 start; press '^Instalar certificado' Tab Return; finish
-check "install offered again after a failed install" "$(held Trust) $(held TrustedPublisher)" "1 0"
+check "install offered again after a failed install" "1 0"
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
