@@ -46,11 +46,21 @@ static class Program
                   MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;
             // Removes in the reverse order of installation. Removing from Root may also raise a
-            // Windows confirmation.
-            Tirar(StoreName.TrustedPublisher, cert);
-            Tirar(StoreName.Root, cert);
-            MessageBox.Show("Certificado removido.", "Certificado SolteVik",
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // Windows confirmation. If the user declines there, the exception lands in the catch below.
+            try
+            {
+                Tirar(StoreName.TrustedPublisher, cert);
+                Tirar(StoreName.Root, cert);
+                MessageBox.Show("Certificado removido.", "Certificado SolteVik",
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (System.Exception ex)
+            {
+                // A failure after TrustedPublisher was emptied leaves the certificate in Root only,
+                // and the next run then offers installing again.
+                MessageBox.Show("Não foi removido (" + ex.Message + ").",
+                    "Certificado SolteVik", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
             return;
         }
 

@@ -13,7 +13,7 @@ for i in $(seq 50); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; slee
 passed=0 failed=0
 
 fresh() { export HOME=$(mktemp -d -p "$root"); certs=$HOME/.config/.mono/certs; }
-start() { mono "$exe" >/dev/null 2>&1 & pid=$!; }
+start() { "$@" mono "$exe" >/dev/null 2>&1 & pid=$!; }
 # press TITLE KEY...: waits for the box whose title matches TITLE, presses the keys in it and
 # waits for it to close; a box that does not come up is a failure.
 press() {
@@ -52,6 +52,11 @@ fresh; mkdir -p "$certs"; touch "$certs/TrustedPublisher"; install
 check "TrustedPublisher not writable" "1 0"
 start; press '^Instalar certificado' Tab Return; finish
 check "install offered again after a failed install" "1 0"
+
+# As root a read-only folder keeps nothing out, so the program then runs without that override.
+fresh; install; chmod 555 "$certs/Trust"; as=; [ "$(id -u)" = 0 ] && as="setpriv --bounding-set -dac_override"
+start $as; press '^Certificado ' shift+Tab Return && press '^Certificado ' Return; finish
+check "Root not writable on removal" "1 0"
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
