@@ -35,6 +35,7 @@ check() {
   if [ "$got" = "$2" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1: got '$got', want '$2'"; fi
 }
 install() { start; press '^Instalar certificado' Return && press '^Certificado ' Return; finish; }
+remove() { start "$@"; press '^Certificado ' shift+Tab Return && press '^Certificado ' Return; finish; }
 
 fresh; install
 check "install accepted" "1 1"
@@ -45,7 +46,7 @@ check "install cancelled" "0 0"
 fresh; install; start; press '^Certificado ' Return; finish
 check "removal declined" "1 1"
 
-fresh; install; start; press '^Certificado ' shift+Tab Return && press '^Certificado ' Return; finish
+fresh; install; remove
 check "removal accepted" "0 0"
 
 fresh; mkdir -p "$certs"; touch "$certs/TrustedPublisher"; install
@@ -55,7 +56,7 @@ check "install offered again after a failed install" "1 0"
 
 # As root a read-only folder keeps nothing out, so the program then runs without that override.
 fresh; install; chmod 555 "$certs/Trust"; as=; [ "$(id -u)" = 0 ] && as="setpriv --bounding-set -dac_override"
-start $as; press '^Certificado ' shift+Tab Return && press '^Certificado ' Return; finish
+remove $as
 check "Root not writable on removal" "1 0"
 
 echo "$passed passed, $failed failed"
